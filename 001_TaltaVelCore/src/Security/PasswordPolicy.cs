@@ -7,7 +7,7 @@ public static class PasswordPolicy
 {
     public const int MinLength = 12;
 
-    public static bool IsAcceptable(string password, out string? reason)
+    public static bool IsAcceptable(string? password, out string? reason)
     {
         reason = null;
         // Length counts UTF-16 code units, so a character outside the BMP counts as two.

@@ -52,7 +52,7 @@ public static class SdpBinding
     }
 
     /// <summary>The DTLS fingerprint attribute's value from an SDP blob, if present.</summary>
-    public static string? ExtractFingerprint(string sdp)
+    public static string? ExtractFingerprint(string? sdp)
     {
         if (string.IsNullOrEmpty(sdp)) return null;
         // Splitting on LF and trimming CR handles both LF and CRLF line endings.

@@ -6,6 +6,8 @@ public enum ConnectionPath
     Unknown,
     Direct,
     Relay,
+    /// <summary>WebRTC through a TURN server (not the hub relay).</summary>
+    TurnRelay,
 }
 
 /// <summary>Hub method and event names.</summary>
