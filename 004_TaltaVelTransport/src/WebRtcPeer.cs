@@ -21,7 +21,7 @@ public enum PeerState { New, Connecting, Connected, Disconnected, Failed, Closed
 ///
 /// Offerer creates channels up front; the answerer adopts them as they arrive.
 /// </summary>
-public sealed class WebRtcPeer : IDisposable
+public sealed class WebRtcPeer : ISessionPeer
 {
     private readonly RTCPeerConnection _pc;
     private readonly WebRtcPeerOptions _options;
@@ -95,6 +95,14 @@ public sealed class WebRtcPeer : IDisposable
             }
         };
 
+        _pc.OnReceiveReport += (_, media, report) =>
+        {
+            if (media == SDPMediaTypesEnum.video && report.Feedback?.Header.PayloadFeedbackMessageType == PSFBFeedbackTypesEnum.PLI)
+            {
+                KeyFrameRequested?.Invoke();
+            }
+        };
+
         _pc.onicecandidate += cand =>
         {
             if (cand is null) return;
@@ -141,10 +149,14 @@ public sealed class WebRtcPeer : IDisposable
     public event Action<string>? IceStateChanged;
     public event Action<string>? IceCandidateReady;
     public event Action<uint, byte[]>? VideoFrameReceived;
+    public event Action? KeyFrameRequested;
     public Task<PeerChannel> ControlChannel => _controlReady.Task;
     public Task<PeerChannel> InputChannel => _inputReady.Task;
     public Task<PeerChannel> FileChannel => _fileReady.Task;
     public Task<bool> Connected => _connected.Task;
+    public bool IsVideoReady => _negotiatedVideoFormat is not null && State == PeerState.Connected;
+    public string? LocalBinding => LocalSdpFingerprint;
+    public string? RemoteBinding => RemoteFingerprint;
 
     /// <summary>Local DTLS certificate fingerprint.</summary>
     public string? LocalFingerprint
@@ -290,7 +302,7 @@ public sealed class WebRtcPeer : IDisposable
         }
     }
 
-    public void Close(string reason)
+    public void Close(string? reason)
     {
         if (_disposed) return;
         _pc.Close(reason);

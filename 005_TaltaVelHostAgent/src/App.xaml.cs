@@ -16,12 +16,12 @@ public partial class App : System.Windows.Application
 {
     /// <summary>Self-install descriptor.</summary>
     public static readonly SelfInstaller.Product SetupProduct = new(
-        id: "TaltaVel.Host",
-        name: "TaltaVel Host",
-        shortName: "Host",
-        exe: "TaltaVel.Host.exe",
-        shortcut: "TaltaVelHost",
-        stateFiles: null);
+        Id: "TaltaVel.Host",
+        DisplayName: "TaltaVel Host",
+        Role: "Host",
+        ExecutableName: "TaltaVel.Host.exe",
+        StartupValueName: "TaltaVelHost",
+        AdditionalRegistrySubKeys: null);
 
     private IHost? _host;
     private TrayIcon? _tray;
@@ -92,7 +92,7 @@ public partial class App : System.Windows.Application
             a => string.Equals(a, "--enroll", StringComparison.OrdinalIgnoreCase));
         var scripted = enrollAt >= 0 && e.Args.Length > enrollAt + 2;
 
-        await agent.InitializeAsync(registerIfEnrolled: !scripted);
+        await agent.InitializeAsync(automatic: !scripted);
 
         if (scripted && !agent.IsEnrolled)
         {

@@ -709,7 +709,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await _auth.ChangePasswordAsync(input.Value.Current, input.Value.New);
+            await _auth.ChangePasswordAsync(input.Value.Current, input.Value.NewPassword);
             MessageBox.Show(this, "Your password was changed. Other signed-in sessions have been ended.",
                 "TaltaVel", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -767,18 +767,18 @@ public partial class MainWindow : Window
             return;
         }
 
-        var mode = ModeBox.SelectedIndex == 1 ? SessionMode.Unattended : SessionMode.Interactive;
+        var mode = ModeBox.SelectedIndex == 1 ? SessionMode.Unattended : SessionMode.Attended;
         ConnectButton.IsEnabled = false;
-        ConnectMessage.Text = mode == SessionMode.Interactive
+        ConnectMessage.Text = mode == SessionMode.Attended
             ? "Waiting for the user on the remote computer to accept…"
             : "Connecting…";
 
         try
         {
             var outcome = await _app.ConnectAsync(number, mode,
-                getPassword: () => Dispatcher.InvokeAsync(() =>
+                passwordProvider: () => Dispatcher.InvokeAsync(() =>
                     PasswordDialog.Ask(this, DeviceNumber.Format(number))).Task.Unwrap(),
-                confirmChangedKey: (pinned, presented) => Dispatcher.InvokeAsync(() =>
+                pinMismatchHandler: (pinned, presented) => Dispatcher.InvokeAsync(() =>
                     PinMismatchDialog.Ask(this, DeviceNumber.Format(number), pinned, presented)).Task.Unwrap());
 
             if (outcome.Engine is null)

@@ -204,8 +204,8 @@ public partial class RemoteSessionWindow : Window
             MouseButton.Left => MouseButtonKind.Left,
             MouseButton.Right => MouseButtonKind.Right,
             MouseButton.Middle => MouseButtonKind.Middle,
-            MouseButton.XButton1 => MouseButtonKind.XButton1,
-            _ => MouseButtonKind.XButton2,
+            MouseButton.XButton1 => MouseButtonKind.X1,
+            _ => MouseButtonKind.X2,
         };
         _engine.SendMouseButton(_engine.CurrentMonitor, x, y, button, e.ButtonState == MouseButtonState.Pressed);
         e.Handled = true;
@@ -289,7 +289,7 @@ public partial class RemoteSessionWindow : Window
     }
 
     private void KeyFrame_Click(object sender, RoutedEventArgs e) => _engine.RequestKeyFrame();
-    private void Cad_Click(object sender, RoutedEventArgs e) => _engine.SendSpecial(SpecialActionKind.SendCtrlAltDel);
+    private void Cad_Click(object sender, RoutedEventArgs e) => _engine.SendSpecial(SpecialActionKind.CtrlAltDel);
     private void Lock_Click(object sender, RoutedEventArgs e) => _engine.SendSpecial(SpecialActionKind.LockWorkstation);
 
     private void FullScreen_Click(object sender, RoutedEventArgs e)

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         };
 
         EnrollCard.Visibility = !_agent.IsEnrolled
-            && _agent.Status == AgentStatus.NotRegistered
+            && _agent.Status == AgentStatus.NotEnrolled
             ? Visibility.Visible
             : Visibility.Collapsed;
         CopyIdButton.IsEnabled = _agent.IsEnrolled;

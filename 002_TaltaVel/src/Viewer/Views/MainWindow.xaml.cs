@@ -636,7 +636,7 @@ public partial class MainWindow : Window
             System.Windows.Automation.AutomationProperties.SetName(choice, theme.Name);
             // Subscribed only after IsChecked is initialised, so building the picker does not
             // re-apply and persist the theme that is already current.
-            choice.Checked += (s, _) => ThemeManager.Apply((string)((RadioButton)s).Tag, persist: true);
+            choice.Checked += (s, _) => ThemeManager.Apply((string)((RadioButton)s).Tag, save: true);
             ThemePanel.Children.Add(choice);
         }
     }
@@ -1002,7 +1002,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await _auth.ChangePasswordAsync(input.Value.Current, input.Value.New);
+            await _auth.ChangePasswordAsync(input.Value.Current, input.Value.NewPassword);
             MessageBox.Show(this, "Your password was changed. Other signed-in sessions have been ended.",
                 "TaltaVel", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -1070,12 +1070,12 @@ public partial class MainWindow : Window
 
         // Index 1 is the "Linked view" item in the XAML, so reordering the ComboBox items changes
         // which mode is sent.
-        var mode = ModeBox.SelectedIndex == 1 ? SessionMode.LinkedView : SessionMode.RemoteControl;
+        var mode = ModeBox.SelectedIndex == 1 ? SessionMode.Unattended : SessionMode.Attended;
 
         ConnectButton.IsEnabled = false;
         // A remote-control session waits for the person at the other computer
         // to accept.
-        ConnectMessage.Text = mode == SessionMode.RemoteControl
+        ConnectMessage.Text = mode == SessionMode.Attended
             ? "Waiting for the user on the remote computer to accept…"
             : "Connecting…";
         try

@@ -1,0 +1,47 @@
+// Stand-in for the TaltaVel server, written for this project: REST API (and, with the host agent,
+// the SignalR hub) on 127.0.0.1, everything in memory. Settings: appsettings.json, section "Server".
+using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.DataProtection;
+
+namespace TaltaVel.Server;
+
+public static class ServerApp
+{
+    /// <summary>
+    /// The server, not started. Arguments are configuration overrides, e.g. "--Server:Port=0" (any
+    /// free port; after StartAsync, Urls holds the bound address).
+    /// </summary>
+    public static WebApplication Build(params string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
+        var settings = builder.Configuration.GetSection("Server");
+        builder.Services.Configure<ServerOptions>(settings);
+        builder.WebHost.UseUrls($"http://127.0.0.1:{settings.GetValue("Port", 5080)}");
+
+        // Nothing it protects outlives the process, so no key ring is written to disk.
+        builder.Services.AddDataProtection().UseEphemeralDataProtectionProvider();
+        builder.Services.AddSingleton<ServerStore>();
+        builder.Services.AddSingleton<TokenService>();
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
+        builder.Services.AddAuthentication(BearerTokenHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, BearerTokenHandler>(BearerTokenHandler.SchemeName, null);
+        builder.Services.AddAuthorizationBuilder()
+            .AddPolicy(ApiEndpoints.AdminPolicy, p => p.RequireRole("Admin"))
+            .AddPolicy(ApiEndpoints.StaffPolicy, p => p.RequireRole(ServerStore.Roles))
+            .AddPolicy(ApiEndpoints.AccountPolicy, p => p.RequireAuthenticatedUser()
+                .RequireAssertion(c => !c.User.IsInRole(ApiEndpoints.GuestRole)));
+        builder.Services.AddSignalR().AddJsonProtocol(o =>
+            o.PayloadSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
+
+        var app = builder.Build();
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.MapApi();
+        return app;
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for the TaltaVel server, written for this project: its settings (section "Server").
+namespace TaltaVel.Server;
+
+public sealed class ServerOptions
+{
+    public int Port { get; set; } = 5080;
+    public AdminSeed Admin { get; set; } = new();
+    public bool RequireMfa { get; set; }
+    public double AccessTokenMinutes { get; set; } = 15;
+    public double RefreshTokenDays { get; set; } = 30;
+    public double GuestTokenMinutes { get; set; } = 60;
+    public double ChallengeMinutes { get; set; } = 5;
+    public int MaxFailedLogins { get; set; } = 5;
+    public double LockoutMinutes { get; set; } = 15;
+
+    public sealed class AdminSeed
+    {
+        public string UserName { get; set; } = "admin";
+        public string Password { get; set; } = "";
+        public string DisplayName { get; set; } = "Administrator";
+    }
+}
