@@ -67,18 +67,18 @@ public sealed class WebRtcPeer : ISessionPeer
         // When screen sharing is requested, negotiate a video track up front.
         if (options.SendVideo)
         {
-            var track = new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.H264, 96), MediaStreamStatusEnum.SendOnly);
+            var track = new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.VP8, 96), MediaStreamStatusEnum.SendOnly);
             _pc.addTrack(track);
         }
         else if (options.ReceiveVideo)
         {
-            var track = new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.H264, 96), MediaStreamStatusEnum.RecvOnly);
+            var track = new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.VP8, 96), MediaStreamStatusEnum.RecvOnly);
             _pc.addTrack(track);
         }
 
         _pc.OnVideoFormatsNegotiated += formats =>
         {
-            _negotiatedVideoFormat = formats.FirstOrDefault(f => f.Codec == VideoCodecsEnum.H264);
+            _negotiatedVideoFormat = formats.FirstOrDefault(f => f.Codec == VideoCodecsEnum.VP8);
             _logger.LogInformation("Video format negotiated: {Format}", _negotiatedVideoFormat?.FormatName);
         };
 

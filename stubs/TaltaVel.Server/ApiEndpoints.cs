@@ -311,7 +311,7 @@ public static partial class ApiEndpoints
         {
             user.Email = string.IsNullOrWhiteSpace(body.Email) ? null : body.Email.Trim();
         }
-        if (roles is not null && !roles.SequenceEqual(user.Roles) || body.IsEnabled == false)
+        if ((roles is not null && !roles.SequenceEqual(user.Roles)) || body.IsEnabled == false)
         {
             tokens.RevokeUser(id);
         }

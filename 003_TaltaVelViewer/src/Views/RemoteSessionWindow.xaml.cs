@@ -14,6 +14,7 @@ using TaltaVel.Core.Identity;
 using TaltaVel.Core.Protocol;
 using TaltaVel.Core.Signaling;
 using TaltaVel.Viewer.Services;
+using MouseButton = System.Windows.Input.MouseButton;
 
 namespace TaltaVel.Viewer.Views;
 

@@ -233,8 +233,9 @@ public sealed class SessionFileTransfer : IDisposable
             else
                 await OfferAsync(request.TransferId, path, request.FileName, TransferDirection.ToViewer).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (_channel.IsOpen)
         {
+            _logger.LogDebug(ex, "Serving {Name} failed", request.FileName);
             _channel.Send(new FileReject { TransferId = request.TransferId, Reason = ex.Message });
         }
     }
@@ -293,10 +294,19 @@ public sealed class SessionFileTransfer : IDisposable
         await stream.DisposeAsync().ConfigureAwait(false);
         var sha = item.Hash!.GetHashAndReset();
         var verified = sha.AsSpan().SequenceEqual(item.Sha256);
-        _channel.Send(new FileComplete { TransferId = item.Id, Sha256 = sha, Verified = verified });
-        if (verified) File.Move(item.PartPath, item.Path, overwrite: true);
+        // The file is in place before the sender hears of it.
+        if (verified)
+        {
+            try { File.Move(item.PartPath, item.Path, overwrite: true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Finish(item, TransferState.Failed, ex.Message, notifyPeer: true);
+                return;
+            }
+        }
         Finish(item, verified ? TransferState.Completed : TransferState.Failed,
             verified ? null : "The file arrived damaged: its SHA-256 does not match the sender's.");
+        _channel.Send(new FileComplete { TransferId = item.Id, Sha256 = sha, Verified = verified });
     }
 
     /// <summary>Sends the chunks, at most twice the ack interval ahead of the receiver.</summary>
@@ -326,7 +336,9 @@ public sealed class SessionFileTransfer : IDisposable
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            Finish(item, TransferState.Failed, ex.Message, notifyPeer: true);
+            // A channel closed under the loop is the session ending, not a failed file.
+            if (_channel.IsOpen) Finish(item, TransferState.Failed, ex.Message, notifyPeer: true);
+            else Finish(item, TransferState.Cancelled, "The session ended.");
         }
     }
 
