@@ -3,6 +3,7 @@
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
+using TaltaVel.Core.Signaling;
 
 namespace TaltaVel.Server;
 
@@ -42,6 +43,9 @@ public static class ServerApp
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapApi();
+        app.MapDevices();
+        // The client reconnects statefully: a short drop keeps its connection, and so its sessions.
+        app.MapHub<SignalingHub>(SignalingHubContract.Route, o => o.AllowStatefulReconnects = true);
         return app;
     }
 }

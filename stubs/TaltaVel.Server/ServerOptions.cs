@@ -1,4 +1,6 @@
 // Stand-in for the TaltaVel server, written for this project: its settings (section "Server").
+using TaltaVel.Core.Signaling;
+
 namespace TaltaVel.Server;
 
 public sealed class ServerOptions
@@ -12,6 +14,10 @@ public sealed class ServerOptions
     public double ChallengeMinutes { get; set; } = 5;
     public int MaxFailedLogins { get; set; } = 5;
     public double LockoutMinutes { get; set; } = 15;
+    /// <summary>STUN/TURN servers handed to both peers of a session.</summary>
+    public IceServerDto[] IceServers { get; set; } = [];
+    /// <summary>Tokens a host agent may enroll with; registering without a token is always allowed.</summary>
+    public string[] EnrollmentTokens { get; set; } = [];
 
     public sealed class AdminSeed
     {

@@ -73,6 +73,11 @@ public sealed class DeviceRecord
     public bool UnattendedEnabled { get; set; }
     public bool IsOnline { get; set; }
     public DateTime? LastSeenAt { get; set; }
+    /// <summary>The device key (SPKI, base64) and the hash of the device's credential, from its registration.</summary>
+    public string PublicKeySpki { get; init; } = "";
+    public byte[] CredentialHash { get; init; } = [];
+    /// <summary>The hub connection of the online device.</summary>
+    public string? ConnectionId { get; set; }
 }
 
 public sealed class SessionRecord
@@ -86,4 +91,9 @@ public sealed class SessionRecord
     public string Status { get; set; } = "Requested";
     public ConnectionPath ConnectionPath { get; set; }
     public string? EndReason { get; set; }
+    public string TechnicianName { get; init; } = "";
+    public SessionPermissions Permissions { get; init; }
+    /// <summary>The hub connections of the two parties.</summary>
+    public string ViewerConnectionId { get; init; } = "";
+    public string HostConnectionId { get; init; } = "";
 }

@@ -19,7 +19,8 @@ namespace TaltaVel.Setup;
 ///   --uninstall [--quiet]   asks first (not when quiet), then removes the folder, the startup
 ///                           value, the uninstall entry and the product's additional registry keys
 ///
-/// A quiet run that fails ends the process with exit code 1; otherwise the error is shown.
+/// A quiet run that fails writes the error to the error stream and ends the process with exit
+/// code 1; otherwise the error is shown.
 /// </summary>
 public static class SelfInstaller
 {
@@ -61,7 +62,11 @@ public static class SelfInstaller
             or InvalidOperationException or Win32Exception or System.Security.SecurityException)
         {
             if (quiet)
+            {
+                // Reaches a deployment tool that redirects the error stream.
+                Console.Error.WriteLine(e.Message);
                 Environment.Exit(1);
+            }
             MessageBox.Show(e.Message, product.DisplayName + " Setup", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         return true;

@@ -85,6 +85,10 @@ public sealed class ViewerAppService : IAsyncDisposable
         _signaling.Reconnected += () => SignalingStateChanged?.Invoke();
         _signaling.Reconnecting += () => SignalingStateChanged?.Invoke();
         await _signaling.StartAsync(ct);
+        if (_auth.IsSignedIn)
+        {
+            await _signaling.WatchDevicesAsync(ct);
+        }
         SignalingStateChanged?.Invoke();
     }
 

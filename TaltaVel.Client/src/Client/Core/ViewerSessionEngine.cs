@@ -239,7 +239,11 @@ public sealed class ViewerSessionEngine : SessionEngine
 
     public void SendSpecial(SpecialActionKind action) => SendInput(new SpecialAction { Action = action });
 
-    protected override void OnEnded(string reason) => SetState(ViewerSessionState.Ended);
+    protected override void OnEnded(string reason)
+    {
+        Files?.Dispose();
+        SetState(ViewerSessionState.Ended);
+    }
 
     private void SetState(ViewerSessionState state)
     {
