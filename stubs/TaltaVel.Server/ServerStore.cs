@@ -74,7 +74,7 @@ public sealed class DeviceRecord
     public bool IsOnline { get; set; }
     public DateTime? LastSeenAt { get; set; }
     /// <summary>The device key (SPKI, base64) and the hash of the device's credential, from its registration.</summary>
-    public string PublicKeySpki { get; init; } = "";
+    public string PublicKeySpki { get; set; } = "";
     public byte[] CredentialHash { get; init; } = [];
     /// <summary>The hub connection of the online device.</summary>
     public string? ConnectionId { get; set; }

@@ -64,20 +64,24 @@ public sealed class ViewerAppService : IAsyncDisposable
         {
             lock (_pending)
             {
-                if (_pending.Remove(dto.SessionId, out var tcs))
+                // An answer can arrive before ConnectAsync waits for it: it is kept until then.
+                if (!_pending.Remove(dto.SessionId, out var tcs))
                 {
-                    tcs.TrySetResult(dto);
+                    _pending[dto.SessionId] = tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
                 }
+                tcs.TrySetResult(dto);
             }
         };
         _signaling.SessionDenied += dto =>
         {
             lock (_pending)
             {
-                if (_pendingDenied.Remove(dto.SessionId, out var tcs))
+                // An answer can arrive before ConnectAsync waits for it: it is kept until then.
+                if (!_pendingDenied.Remove(dto.SessionId, out var tcs))
                 {
-                    tcs.TrySetResult(dto);
+                    _pendingDenied[dto.SessionId] = tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
                 }
+                tcs.TrySetResult(dto);
             }
         };
         _signaling.DeviceStatusChanged += dto => DeviceStatusChanged?.Invoke(dto);
@@ -110,14 +114,14 @@ public sealed class ViewerAppService : IAsyncDisposable
             return new ConnectOutcome(null, result.Error ?? result.Status, null);
         }
 
-        var accepted = new TaskCompletionSource<SessionAcceptedDto>(
-            TaskCreationOptions.RunContinuationsAsynchronously);
-        var denied = new TaskCompletionSource<SessionDeniedDto>(
-            TaskCreationOptions.RunContinuationsAsynchronously);
+        TaskCompletionSource<SessionAcceptedDto> accepted;
+        TaskCompletionSource<SessionDeniedDto> denied;
         lock (_pending)
         {
-            _pending[result.SessionId] = accepted;
-            _pendingDenied[result.SessionId] = denied;
+            accepted = _pending.GetValueOrDefault(result.SessionId) ?? (_pending[result.SessionId] =
+                new TaskCompletionSource<SessionAcceptedDto>(TaskCreationOptions.RunContinuationsAsynchronously));
+            denied = _pendingDenied.GetValueOrDefault(result.SessionId) ?? (_pendingDenied[result.SessionId] =
+                new TaskCompletionSource<SessionDeniedDto>(TaskCreationOptions.RunContinuationsAsynchronously));
         }
         Task finished = await Task.WhenAny(accepted.Task, denied.Task,
             Task.Delay(TimeSpan.FromSeconds(75), ct));
