@@ -15,7 +15,7 @@ namespace TaltaVel.Tests;
 /// </summary>
 public sealed class SessionFixture : IAsyncDisposable
 {
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+    public static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
     public const string Password = "Unattended-Pass-1";
 
     private SessionFixture(ServerFixture server, HostAgentService agent, StandInDesktop desktop, AuthService auth,
@@ -61,7 +61,7 @@ public sealed class SessionFixture : IAsyncDisposable
         var outcome = await App.ConnectAsync(DeviceNumber, mode, () => Task.FromResult(password),
             pinMismatch ?? ((_, _) => Task.FromResult(false)));
         var engine = outcome.Engine ?? throw new InvalidOperationException(outcome.Error);
-        await engine.StartAsync().WaitAsync(Timeout);
+        await engine.StartAsync().WaitAsync(Patience);
         return engine;
     }
 
@@ -69,7 +69,7 @@ public sealed class SessionFixture : IAsyncDisposable
     {
         for (var waited = 0; !done(); waited += 20)
         {
-            Assert.True(waited < Timeout.TotalMilliseconds, "timed out");
+            Assert.True(waited < Patience.TotalMilliseconds, "timed out");
             await Task.Delay(20);
         }
     }
@@ -81,7 +81,7 @@ public sealed class SessionFixture : IAsyncDisposable
         {
             if (when?.Invoke(value) != false) next.TrySetResult(value);
         });
-        return next.Task.WaitAsync(Timeout);
+        return next.Task.WaitAsync(Patience);
     }
 
     public async ValueTask DisposeAsync()

@@ -24,7 +24,8 @@ public class SessionTests
         await using var f = await StartAsync();
         var viewer = await f.ConnectAsync();
 
-        Assert.Equal((ViewerSessionState.Authenticated, ConnectionPath.Direct), (viewer.State, viewer.Path));
+        Assert.InRange(viewer.State, ViewerSessionState.Authenticated, ViewerSessionState.Streaming);
+        Assert.Equal(ConnectionPath.Direct, viewer.Path);
         Assert.Equal(Environment.MachineName, viewer.HostMachineName);
         Assert.Equal(SessionPermissions.All, viewer.GrantedPermissions);
         var session = Assert.Single(f.Agent.ActiveSessions);
@@ -44,7 +45,8 @@ public class SessionTests
         await f.Agent.SetUnattendedPasswordAsync(Password);
         var viewer = await f.ConnectAsync(SessionMode.Unattended, Password);
 
-        Assert.Equal((ViewerSessionState.Authenticated, ConnectionPath.Relay), (viewer.State, viewer.Path));
+        Assert.InRange(viewer.State, ViewerSessionState.Authenticated, ViewerSessionState.Streaming);
+        Assert.Equal(ConnectionPath.Relay, viewer.Path);
         var frame = await Next<DecodedFrame>(h => viewer.FrameDecoded += h);
         Assert.Equal((640, 360), (frame.Width, frame.Height));
     }
@@ -77,7 +79,7 @@ public class SessionTests
         await Until(() => f.Agent.ActiveSessions.Count == 0);
 
         var viewer = await f.ConnectAsync(pinMismatch: (_, _) => Task.FromResult(true));
-        Assert.Equal(ViewerSessionState.Authenticated, viewer.State);
+        Assert.InRange(viewer.State, ViewerSessionState.Authenticated, ViewerSessionState.Streaming);
         Assert.Equal(f.Agent.KeyFingerprint, await f.App.Pins.GetPinnedAsync(f.DeviceNumber));
     }
 
@@ -161,7 +163,7 @@ public class SessionTests
         {
             SessionId = dto.SessionId, Accepted = dto, FileTransferRoot = f.Root, TechnicianName = "Viewer",
         }, hub, f.App.Pins, () => new Vp8FrameDecoder(), new ClientInfo(), NullLogger<ViewerSessionEngine>.Instance);
-        await viewOnly.StartAsync().WaitAsync(SessionFixture.Timeout);
+        await viewOnly.StartAsync().WaitAsync(SessionFixture.Patience);
         Assert.Null(viewOnly.Files);
 
         viewOnly.SendMouseButton(0, 10, 20, MouseButtonKind.Left, true);

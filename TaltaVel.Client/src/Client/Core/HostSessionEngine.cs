@@ -123,10 +123,12 @@ public sealed class HostSessionEngine : SessionEngine
 
     private void OnViewerHello(ViewerHello hello)
     {
+        // The viewer repeats its hello until it has the answer; the first one counts.
+        if (_viewerNonce.Length > 0) return;
         _viewerNonce = hello.Nonce;
         _granted = _options.Ready.GrantedPermissions & hello.RequestedPermissions;
         var password = _mode == SessionMode.Unattended;
-        SendControl(new HostHello
+        var answer = new HostHello
         {
             Nonce = _hostNonce,
             AuthMode = password ? HostAuthMode.Password : HostAuthMode.None,
@@ -134,9 +136,10 @@ public sealed class HostSessionEngine : SessionEngine
             HostVersion = _client.Version,
             GrantedPermissions = _granted,
             MachineName = _options.MachineName,
-        });
+        };
         // An attended session was approved by the person at the host already.
-        if (!password) Authenticated();
+        if (password) SendControl(answer);
+        else Authenticated(answer);
     }
 
     private void OnAccessProof(AccessProof proof)
@@ -152,20 +155,21 @@ public sealed class HostSessionEngine : SessionEngine
             Fire(EndAsync(reason));
             return;
         }
-        SendControl(new AccessResult
+        Authenticated(new AccessResult
         {
             Granted = true,
             GrantedPermissions = _granted,
             HostProof = AccessProofCalculator.ComputeHostProof(_unattendedKey, _viewerNonce, _hostNonce, remote, local),
         });
-        Authenticated();
     }
 
-    private void Authenticated()
+    /// <summary>Serves files from here on, tells the viewer it is in, and starts streaming.</summary>
+    private void Authenticated(IProtocolMessage answer)
     {
         Report(SessionEventType.AccessGranted, _granted.ToString());
         if (_granted.HasFlag(SessionPermissions.FileTransfer) && FileChannel is { } files)
             _files = new SessionFileTransfer(files, _options.FileTransferRoot, isHost: true, Logger);
+        SendControl(answer);
         _streaming = true;
         Fire(Task.Run(StreamLoopAsync));
     }

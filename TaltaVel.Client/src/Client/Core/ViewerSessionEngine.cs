@@ -42,6 +42,8 @@ public sealed class ViewerSessionEngine : SessionEngine
     private readonly TaskCompletionSource<HostHello> _hostHello = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource<AccessResult> _accessResult = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource<bool> _answerVerified = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly object _stateLock = new();
+    private bool _streamStarted;
     private Vp8FrameDecoder? _decoder;
     private long _bytesReceived;
 
@@ -93,13 +95,19 @@ public sealed class ViewerSessionEngine : SessionEngine
             SetState(ViewerSessionState.Connected);
 
             var viewerNonce = AccessProofCalculator.NewNonce();
-            SendControl(new ViewerHello
+            var viewerHello = new ViewerHello
             {
                 Nonce = viewerNonce,
                 ClientVersion = _client.Version,
                 RequestedPermissions = _accepted.GrantedPermissions,
                 TechnicianName = _options.TechnicianName,
-            });
+            };
+            // Repeated until the host answers: the host may not listen on its channel yet when the first one arrives.
+            for (var sent = 0; sent < 30 && !_hostHello.Task.IsCompleted && !IsEnded; sent++)
+            {
+                SendControl(viewerHello);
+                await Task.WhenAny(_hostHello.Task, Task.Delay(500)).ConfigureAwait(false);
+            }
             var hello = await Await(_hostHello.Task, StepTimeout).ConfigureAwait(false);
             HostMachineName = hello.MachineName;
             GrantedPermissions = hello.GrantedPermissions;
@@ -110,7 +118,11 @@ public sealed class ViewerSessionEngine : SessionEngine
 
             if (GrantedPermissions.HasFlag(SessionPermissions.FileTransfer) && FileChannel is { } files)
                 Files = new SessionFileTransfer(files, _options.FileTransferRoot, isHost: false, Logger);
-            SetState(ViewerSessionState.Authenticated);
+            lock (_stateLock)
+            {
+                SetState(ViewerSessionState.Authenticated);
+                if (_streamStarted) SetState(ViewerSessionState.Streaming);
+            }
             Fire(PingLoopAsync());
         }
         catch (Exception ex) when (!IsEnded)
@@ -190,7 +202,11 @@ public sealed class ViewerSessionEngine : SessionEngine
             case StreamStarted started:
                 CurrentMonitor = started.MonitorIndex;
                 StreamStarted?.Invoke(started);
-                if (State == ViewerSessionState.Authenticated) SetState(ViewerSessionState.Streaming);
+                lock (_stateLock)
+                {
+                    _streamStarted = true;
+                    if (State == ViewerSessionState.Authenticated) SetState(ViewerSessionState.Streaming);
+                }
                 break;
             case MonitorsChanged changed: MonitorsChanged?.Invoke(changed.Monitors); break;
             case ClipboardText clip: ClipboardReceived?.Invoke(clip.Text); break;
