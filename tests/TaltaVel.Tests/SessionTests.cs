@@ -74,7 +74,7 @@ public class SessionTests
             asked = (pinned, presented);
             return Task.FromResult(false);
         }));
-        Assert.Equal(("an earlier key", f.Agent.KeyFingerprint), asked);
+        Assert.Equal(("an earlier key", f.Agent.KeyFingerprint!), asked);
         Assert.Equal("an earlier key", await f.App.Pins.GetPinnedAsync(f.DeviceNumber));
         await Until(() => f.Agent.ActiveSessions.Count == 0);
 
