@@ -21,7 +21,7 @@ public class HostAgentTests
     private static string NewStateDirectory() => Path.Combine(HostAgentState.DefaultDirectory, Guid.NewGuid().ToString("n"));
 
     private static HostAgentService NewAgent(ServerFixture server, string directory) => new(
-        Options.Create(new HostAgentOptions { ServerUrl = server.BaseUri.ToString() }), new HttpFactory(),
+        Options.Create(new HostAgentOptions { ServerUrl = server.BaseUri.ToString() }), new ServerFixture.HttpFactory(),
         NullLogger<HostAgentService>.Instance, new StandInDesktop(), directory);
 
     private static async Task<HostAgentService> OnlineAgentAsync(ServerFixture server, string directory)
@@ -164,10 +164,5 @@ public class HostAgentTests
         Assert.True(Assert.Single((await api.ListDevicesAsync()).Items).UnattendedEnabled);
         await technician.RequestSessionAsync(request);
         Assert.Equal(agent.DeviceNumber, (await accepted.Task.WaitAsync(Timeout)).DeviceNumber);
-    }
-
-    private sealed class HttpFactory : IHttpClientFactory
-    {
-        public HttpClient CreateClient(string name) => new();
     }
 }

@@ -66,7 +66,7 @@ public sealed class ServerFixture : IAsyncDisposable
         await _app.DisposeAsync();
     }
 
-    private sealed class HttpFactory : IHttpClientFactory
+    internal sealed class HttpFactory : IHttpClientFactory
     {
         public HttpClient CreateClient(string name) => new();
     }

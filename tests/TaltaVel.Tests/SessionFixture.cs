@@ -39,7 +39,7 @@ public sealed class SessionFixture : IAsyncDisposable
         {
             ServerUrl = server.BaseUri.ToString(),
             FileTransferRoot = Path.Combine(root, "host"),
-        }), new HttpFactory(), NullLogger<HostAgentService>.Instance, desktop, Path.Combine(root, "state"))
+        }), new ServerFixture.HttpFactory(), NullLogger<HostAgentService>.Instance, desktop, Path.Combine(root, "state"))
         {
             ApprovalHandler = (_, _) => Task.FromResult(true),
         };
@@ -50,7 +50,7 @@ public sealed class SessionFixture : IAsyncDisposable
         {
             ServerUrl = server.BaseUri.ToString(),
             FileTransferRoot = Path.Combine(root, "viewer"),
-        }), auth, NullLoggerFactory.Instance, new HttpFactory());
+        }), auth, NullLoggerFactory.Instance, new ServerFixture.HttpFactory());
         return new SessionFixture(server, agent, desktop, auth, app, root);
     }
 
@@ -89,10 +89,5 @@ public sealed class SessionFixture : IAsyncDisposable
         await App.DisposeAsync();
         await Agent.DisposeAsync();
         await Server.DisposeAsync();
-    }
-
-    private sealed class HttpFactory : IHttpClientFactory
-    {
-        public HttpClient CreateClient(string name) => new();
     }
 }
