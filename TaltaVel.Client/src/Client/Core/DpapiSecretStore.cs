@@ -1,12 +1,10 @@
-using System.Security.Cryptography;
-
 namespace TaltaVel.Client.Core;
 
 /// <summary>
-/// Small secrets, one file per name under a directory, protected with DPAPI for the current
-/// Windows user: another account, or another machine, cannot read them.
+/// Small secrets, one file per name under a directory, protected for the current user: with DPAPI
+/// on Windows (DpapiSecretStore.Windows.cs), elsewhere with the stand-in under stubs/.
 /// </summary>
-public sealed class DpapiSecretStore
+public sealed partial class DpapiSecretStore
 {
     private readonly string _directory;
 
@@ -23,15 +21,15 @@ public sealed class DpapiSecretStore
         {
             return null;
         }
-        var protectedBytes = await File.ReadAllBytesAsync(path);
-        return ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
+        return Unprotect(await File.ReadAllBytesAsync(path));
     }
 
     /// <summary>Written before this returns: AuthService does not await the save.</summary>
     public Task SaveAsync(string name, byte[] secret)
     {
+        var protectedBytes = Protect(secret);
         Directory.CreateDirectory(_directory);
-        File.WriteAllBytes(PathOf(name), ProtectedData.Protect(secret, null, DataProtectionScope.CurrentUser));
+        File.WriteAllBytes(PathOf(name), protectedBytes);
         return Task.CompletedTask;
     }
 
