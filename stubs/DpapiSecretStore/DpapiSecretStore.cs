@@ -1,11 +1,11 @@
 // Stand-in for DPAPI in TaltaVel.Client.Core.DpapiSecretStore off Windows, written for this project:
-// DPAPI (System.Security.Cryptography.ProtectedData) works only on Windows, so where the build is not
-// on Windows this part takes the place of DpapiSecretStore.Windows.cs. It really encrypts: each
+// DPAPI (System.Security.Cryptography.ProtectedData) works only on Windows, so the net10.0 build (not
+// net10.0-windows) takes this part in place of DpapiSecretStore.Windows.cs. It really encrypts: each
 // secret is sealed with AES-GCM under a random 256-bit key kept in the file "secrets.key" in the
 // store's directory, which only the current user may read (directory 0700, key file 0600).
 using System.Security.Cryptography;
 
-// The build takes this file only when it is not on Windows, where the Unix file modes apply.
+// Only the net10.0 build, which runs off Windows, takes this file: there the Unix file modes apply.
 #pragma warning disable CA1416
 
 namespace TaltaVel.Client.Core;

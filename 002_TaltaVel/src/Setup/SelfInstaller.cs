@@ -82,23 +82,13 @@ public static class SelfInstaller
             return;
 
         foreach (var old in product.Replaces)
-        {
-            // A replaced program still running keeps its folder locked.
-            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(old.ExecutableName)))
-            {
-                using (process)
-                {
-                    try { process.Kill(); process.WaitForExit(5000); }
-                    catch (Exception e) when (e is Win32Exception or InvalidOperationException) { }
-                }
-            }
             Remove(old, scheduleIfRunning: false);
-        }
 
         var target = InstallDirectory(product);
         var source = AppContext.BaseDirectory;
         if (!string.Equals(Path.GetFullPath(source).TrimEnd('\\'), target, StringComparison.OrdinalIgnoreCase))
         {
+            Stop(product);
             // A single-file build is the executable alone (its folder may be Downloads); otherwise
             // the whole folder is the program.
             var files = string.IsNullOrEmpty(typeof(SelfInstaller).Assembly.Location)
@@ -140,10 +130,27 @@ public static class SelfInstaller
         Remove(product, scheduleIfRunning: true);
     }
 
-    /// <summary>Removes what an installed product left: its startup value, uninstall entry,
+    /// <summary>Ends the product's running instances other than this process: a running copy keeps
+    /// its folder locked.</summary>
+    static void Stop(Product product)
+    {
+        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(product.ExecutableName)))
+        {
+            using (process)
+            {
+                if (process.Id == Environment.ProcessId)
+                    continue;
+                try { process.Kill(); process.WaitForExit(5000); }
+                catch (Exception e) when (e is Win32Exception or InvalidOperationException) { }
+            }
+        }
+    }
+
+    /// <summary>Stops the product, then removes what it left: its startup value, uninstall entry,
     /// additional registry keys and folder.</summary>
     static void Remove(Product product, bool scheduleIfRunning)
     {
+        Stop(product);
         if (product.StartupValueName is { } startup)
         {
             using var run = Registry.CurrentUser.OpenSubKey(RunKey, writable: true);

@@ -2,7 +2,8 @@ namespace TaltaVel.Client.Core;
 
 /// <summary>
 /// Small secrets, one file per name under a directory, protected for the current user: with DPAPI
-/// on Windows (DpapiSecretStore.Windows.cs), elsewhere with the stand-in under stubs/.
+/// in the net10.0-windows build (DpapiSecretStore.Windows.cs), in the net10.0 build with the stand-in
+/// under stubs/.
 /// </summary>
 public sealed partial class DpapiSecretStore
 {
