@@ -2,7 +2,7 @@
 // video format types WebRtcPeer names.
 namespace SIPSorceryMedia.Abstractions;
 
-public enum VideoCodecsEnum { VP8, H264 }
+public enum VideoCodecsEnum { VP8 }
 
 public sealed class VideoFormat
 {

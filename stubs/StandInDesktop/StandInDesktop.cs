@@ -1,6 +1,7 @@
 // Stand-in for the Windows desktop (screen, keyboard, mouse, clipboard) on machines without one:
 // monitors of fixed sizes whose picture is four flat colour quadrants that depend only on the monitor
-// index, input and special actions recorded in order, and clipboard text held in memory.
+// index (with fixed fine detail on request), input and special actions recorded in order, and
+// clipboard text held in memory.
 using TaltaVel.Core.Protocol;
 
 namespace TaltaVel.Host.Capture;
@@ -14,10 +15,10 @@ public sealed class StandInDesktop : IHostDesktop
     private readonly List<MonitorInfo> _monitors = new();
     private string? _clipboard;
 
-    /// <summary>Monitors side by side, the first primary; none given: 640x360 and 320x240.</summary>
-    public StandInDesktop(params (int Width, int Height)[] sizes)
+    /// <summary>Monitors side by side, the first primary: 640x360 and 320x240.</summary>
+    public StandInDesktop()
     {
-        if (sizes.Length == 0) sizes = [(640, 360), (320, 240)];
+        (int Width, int Height)[] sizes = [(640, 360), (320, 240)];
         var left = 0;
         for (var i = 0; i < sizes.Length; i++)
         {
@@ -29,6 +30,9 @@ public sealed class StandInDesktop : IHostDesktop
             left += sizes[i].Width;
         }
     }
+
+    /// <summary>Fine detail over the quadrants, the same on every capture, as text and photos give: large key frames.</summary>
+    public bool Detailed { get; set; }
 
     /// <summary>What Inject was given, in order; lock the list to read it while a session runs.</summary>
     public List<IProtocolMessage> Inputs { get; } = new();
@@ -52,6 +56,13 @@ public sealed class StandInDesktop : IHostDesktop
                 bgra[p + 2] = colour[2];
                 bgra[p + 3] = 255;
             }
+        if (Detailed)
+        {
+            var noise = new byte[bgra.Length];
+            new Random(monitorIndex).NextBytes(noise);
+            for (var i = 0; i < bgra.Length; i++)
+                if (i % 4 != 3) bgra[i] ^= (byte)(noise[i] & 0x3F);
+        }
         return new CapturedFrame(m.Width, m.Height, bgra);
     }
 

@@ -225,15 +225,9 @@ public static partial class ApiEndpoints
         return Results.Ok(tokens.IssueTokens(user));
     }
 
-    private static PageView<DeviceView> ListDevices(ServerStore store, string? search, string? group, int page = 1,
-        int pageSize = 50)
+    private static PageView<DeviceView> ListDevices(ServerStore store, int page = 1, int pageSize = 50)
     {
         var devices = store.Devices.Values
-            .Where(d => string.IsNullOrEmpty(search)
-                || d.MachineName.Contains(search, StringComparison.OrdinalIgnoreCase)
-                || d.Alias?.Contains(search, StringComparison.OrdinalIgnoreCase) == true
-                || d.DeviceNumber.ToString().Contains(search, StringComparison.Ordinal))
-            .Where(d => string.IsNullOrEmpty(group) || string.Equals(d.GroupName, group, StringComparison.OrdinalIgnoreCase))
             .OrderBy(d => d.Alias ?? d.MachineName, StringComparer.OrdinalIgnoreCase)
             .Select(d => new DeviceView(d.Id, d.DeviceNumber, DeviceNumber.Format(d.DeviceNumber), d.MachineName, d.Alias,
                 d.GroupName, d.OsVersion, d.UnattendedEnabled, d.IsOnline, d.LastSeenAt));
@@ -340,7 +334,7 @@ public static partial class ApiEndpoints
 
     /// <summary>RFC 6238: HMAC-SHA1, 30-second steps, 6 digits, one step of clock drift either way.</summary>
     private static bool CodeMatches(string secret, string? code) =>
-        code is not null && new Totp(Base32Encoding.ToBytes(secret)).VerifyTotp(code.Trim(), out _, new VerificationWindow(1, 1));
+        code is not null && new Totp(Base32Encoding.ToBytes(secret)).VerifyTotp(code.Replace(" ", ""), out _, new VerificationWindow(1, 1));
 
     /// <summary>A one-time password like "KXMR-vbgt-4827": upper, lower, digits and a symbol.</summary>
     private static string TemporaryPassword() =>
@@ -356,7 +350,7 @@ public static partial class ApiEndpoints
 
     private static IResult NoSuchUser => Fail(404, "No such user.");
 
-    private static IResult Fail(int status, string error) => Results.Json(new { error }, statusCode: status);
+    internal static IResult Fail(int status, string error) => Results.Json(new { error }, statusCode: status);
 
     [GeneratedRegex("^[A-Za-z0-9._@-]+$")]
     private static partial Regex UserNamePattern();

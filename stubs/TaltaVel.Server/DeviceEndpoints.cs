@@ -28,7 +28,7 @@ public static class DeviceEndpoints
             if (!store.Devices.TryGetValue(body.DeviceId, out var device)
                 || !CryptographicOperations.FixedTimeEquals(Hash(body.Credential ?? ""), device.CredentialHash))
             {
-                return Fail(401, "Unknown device or wrong credential.");
+                return ApiEndpoints.Fail(401, "Unknown device or wrong credential.");
             }
             var expires = DateTime.UtcNow.AddMinutes(o.Value.AccessTokenMinutes);
             var token = tokens.IssueAccess(new AccessGrant(device.Id, device.MachineName, $"device:{device.DeviceNumber}",
@@ -42,16 +42,16 @@ public static class DeviceEndpoints
     {
         if (body.EnrollmentToken is not null && !o.Value.EnrollmentTokens.Contains(body.EnrollmentToken))
         {
-            return Fail(403, "The enrollment token is not valid.");
+            return ApiEndpoints.Fail(403, "The enrollment token is not valid.");
         }
         if (!DeviceNumber.IsValid(body.DeviceNumber))
         {
-            return Fail(400, "A device number has 9 digits.");
+            return ApiEndpoints.Fail(400, "A device number has 9 digits.");
         }
         var spki = body.PublicKeySpki ?? "";
         if (!Base64.IsValid(spki) || !DevicePublicKey.IsValidSpki(Convert.FromBase64String(spki)))
         {
-            return Fail(400, "The device key is not a P-256 public key.");
+            return ApiEndpoints.Fail(400, "The device key is not a P-256 public key.");
         }
         var credential = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         var device = new DeviceRecord
@@ -65,7 +65,7 @@ public static class DeviceEndpoints
         {
             if (store.Devices.Values.Any(d => d.DeviceNumber == body.DeviceNumber))
             {
-                return Fail(409, $"The device number {body.DeviceNumber} is taken.");
+                return ApiEndpoints.Fail(409, $"The device number {body.DeviceNumber} is taken.");
             }
             store.Devices[device.Id] = device;
         }
@@ -73,6 +73,4 @@ public static class DeviceEndpoints
     }
 
     private static byte[] Hash(string credential) => SHA256.HashData(Encoding.UTF8.GetBytes(credential));
-
-    private static IResult Fail(int status, string error) => Results.Json(new { error }, statusCode: status);
 }

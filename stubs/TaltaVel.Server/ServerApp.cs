@@ -36,7 +36,10 @@ public static class ServerApp
             .AddPolicy(ApiEndpoints.StaffPolicy, p => p.RequireRole(ServerStore.Roles))
             .AddPolicy(ApiEndpoints.AccountPolicy, p => p.RequireAuthenticatedUser()
                 .RequireAssertion(c => !c.User.IsInRole(ApiEndpoints.GuestRole)));
-        builder.Services.AddSignalR().AddJsonProtocol(o =>
+        // A relay frame carries up to RelayPeer.MaxFragment (48 KB) of data, base64 in JSON; what is
+        // kept for a stateful reconnect is as much as the client keeps (SignalingClient.StatefulReconnectBufferSize).
+        builder.Services.AddSignalR(o => (o.MaximumReceiveMessageSize, o.StatefulReconnectBufferSize) = (128 * 1024, 1024 * 1024))
+            .AddJsonProtocol(o =>
             o.PayloadSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 
         var app = builder.Build();

@@ -13,7 +13,7 @@ public sealed class ServerOptions
     public double GuestTokenMinutes { get; set; } = 60;
     public double ChallengeMinutes { get; set; } = 5;
     public int MaxFailedLogins { get; set; } = 5;
-    public double LockoutMinutes { get; set; } = 15;
+    public double LockoutMinutes { get; set; } = 1;
     /// <summary>STUN/TURN servers handed to both peers of a session.</summary>
     public IceServerDto[] IceServers { get; set; } = [];
     /// <summary>Tokens a host agent may enroll with; registering without a token is always allowed.</summary>

@@ -113,7 +113,11 @@ public sealed class SignalingHub(ServerStore store, IOptions<ServerOptions> opti
         var session = Party(report.SessionId);
         session.ConnectionPath = report.Path;
         session.ConnectedAt = DateTime.UtcNow;
-        session.Status = "Connected";
+        lock (session)
+        {
+            // An ended session keeps its end.
+            if (session.EndedAt is null) session.Status = "Connected";
+        }
     }
 
     public void ReportSessionEvent(SessionEventReport report)

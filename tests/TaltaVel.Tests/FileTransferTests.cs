@@ -7,7 +7,7 @@ namespace TaltaVel.Tests;
 [Collection(DataDirectoryCollection.Name)]
 public class FileTransferTests
 {
-    private static string NewFile(string name, int size)
+    internal static string NewFile(string name, int size)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
         var data = new byte[size];

@@ -7,17 +7,16 @@ using TaltaVel.Core.Security;
 using TaltaVel.Core.Signaling;
 using TaltaVel.Host.Agent.Services;
 using TaltaVel.Host.Capture;
-using TaltaVel.Transport;
+using TaltaVel.Viewer.Services;
+using static TaltaVel.Tests.SessionFixture;
 
 namespace TaltaVel.Tests;
 
-// The host agent through HostAgentService against the server stand-in; a technician's SignalingClient
-// takes the viewer's place.
+// The host agent through HostAgentService against the server stand-in; a signed-in viewer's
+// ViewerAppService takes the technician's side.
 [Collection(DataDirectoryCollection.Name)]
 public class HostAgentTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
-
     private static string NewStateDirectory() => Path.Combine(HostAgentState.DefaultDirectory, Guid.NewGuid().ToString("n"));
 
     private static HostAgentService NewAgent(ServerFixture server, string directory) => new(
@@ -32,40 +31,15 @@ public class HostAgentTests
         return agent;
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done(); waited += 50)
-        {
-            Assert.True(waited < Timeout.TotalMilliseconds, "timed out");
-            await Task.Delay(50);
-        }
-    }
-
-    /// <summary>The signed-in admin's API and signaling connection, in the viewer's place.</summary>
-    private static async Task<(ServerApiClient Api, SignalingClient Hub)> TechnicianAsync(ServerFixture server)
-    {
-        var auth = await server.SignInAdminAsync();
-        var hub = new SignalingClient(server.BaseUri, async () => (await auth.GetAccessTokenAsync())!,
-            NullLogger<SignalingClient>.Instance);
-        await hub.StartAsync();
-        return (server.Api(auth.GetAccessTokenAsync), hub);
-    }
-
-    private static TaskCompletionSource<T> Next<T>(Action<Action<T>> subscribe)
-    {
-        var next = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        subscribe(value => next.TrySetResult(value));
-        return next;
-    }
-
     [Fact]
     public async Task EnrollsWithATokenAndGoesOnline()
     {
         await using var server = await ServerFixture.StartAsync("--Server:EnrollmentTokens:0=enroll-42");
-        var (api, technician) = await TechnicianAsync(server);
-        await using var _ = technician;
-        var online = Next<DeviceStatusChangedDto>(h => technician.DeviceStatusChanged += h);
-        await technician.WatchDevicesAsync();
+        var auth = await server.SignInAdminAsync();
+        await using var technician = server.NewApp(auth);
+        var statuses = new List<DeviceStatusChangedDto>();
+        technician.DeviceStatusChanged += statuses.Add;
+        await technician.EnsureSignalingAsync();
         var directory = NewStateDirectory();
         await using var agent = NewAgent(server, directory);
         await agent.InitializeAsync(automatic: false);
@@ -75,11 +49,18 @@ public class HostAgentTests
         Assert.Equal(403, refused.Status);
 
         await agent.EnrollAsync(server.BaseUri.ToString(), "enroll-42");
-        var pushed = await online.Task.WaitAsync(Timeout);
-        Assert.Equal((agent.DeviceNumber, true), (pushed.DeviceNumber, pushed.IsOnline));
+        await Until(() => statuses.Count == 1);
+        Assert.Equal((agent.DeviceNumber, true), (statuses[0].DeviceNumber, statuses[0].IsOnline));
         await Until(() => agent.Status == AgentStatus.Online);
-        var device = Assert.Single((await api.ListDevicesAsync()).Items);
+        var device = Assert.Single((await technician.Api.ListDevicesAsync()).Items);
         Assert.Equal((agent.DeviceNumber, true), (device.DeviceNumber, device.IsOnline));
+
+        // Signed out (no guest name), the window hears of no device.
+        await auth.SignOutAsync();
+        await agent.DisposeAsync();
+        await Until(() => !server.Store.Devices.Values.Single().IsOnline);
+        await Task.Delay(500);
+        Assert.Single(statuses);
 
         // The state file holds the identity; the secrets are elsewhere.
         using var state = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, HostAgentState.FileName)));
@@ -108,61 +89,46 @@ public class HostAgentTests
     [Fact]
     public async Task AttendedRequestsAreApprovedOrDeclinedByThePersonAtTheHost()
     {
-        await using var server = await ServerFixture.StartAsync();
-        var (api, technician) = await TechnicianAsync(server);
-        await using var _ = technician;
-        await using var agent = await OnlineAgentAsync(server, NewStateDirectory());
-        var answers = new Queue<bool>([true, false]);
+        await using var f = await SessionFixture.StartAsync();
+        var answers = new Queue<Task<bool>>([Task.FromResult(true), Task.FromResult(false),
+            Task.FromCanceled<bool>(new CancellationToken(true))]);
         IncomingSessionRequestDto? asked = null;
-        agent.ApprovalHandler = (dto, _) =>
+        f.Agent.ApprovalHandler = (dto, _) =>
         {
             asked = dto;
-            return Task.FromResult(answers.Dequeue());
+            return answers.Dequeue();
         };
-        var accepted = Next<SessionAcceptedDto>(h => technician.SessionAccepted += h);
-        var denied = Next<SessionDeniedDto>(h => technician.SessionDenied += h);
-        var ended = Next<SessionEndedDto>(h => technician.SessionEnded += h);
-        var request = new SessionRequest(agent.DeviceNumber!.Value, SessionMode.Attended, SessionPermissions.All);
-
-        var first = await technician.RequestSessionAsync(request);
-        Assert.Equal("Pending", first.Status);
-        var session = await accepted.Task.WaitAsync(Timeout);
+        var viewer = await f.ConnectAsync();
         Assert.Equal("Administrator", asked!.TechnicianName);
-        Assert.Equal(agent.KeyFingerprint, session.HostKeyFingerprint);
-        Assert.Equal(session.HostKeyFingerprint, DevicePublicKey.Fingerprint(Convert.FromBase64String(session.HostPublicKeySpki)));
-        await Until(() => agent.ActiveSessions.Count == 1);
-        await agent.EndSessionAsync(first.SessionId, "Ended by host user");
-        Assert.Equal("Ended by host user", (await ended.Task.WaitAsync(Timeout)).Reason);
-        Assert.Empty(agent.ActiveSessions);
+        var ended = Next<string>(h => viewer.Ended += h);
+        await f.Agent.EndSessionAsync(f.Agent.ActiveSessions.Single().SessionId, "Ended by host user");
+        Assert.Equal("Ended by host user", await ended);
+        Assert.Empty(f.Agent.ActiveSessions);
 
-        await technician.RequestSessionAsync(request);
-        Assert.Equal("The request was declined.", (await denied.Task.WaitAsync(Timeout)).Reason);
-        var history = (await api.ListSessionsAsync()).Items;
-        Assert.Equal(["Denied", "Ended"], history.Select(s => s.Status));
-        Assert.Equal("Ended by host user", history[1].EndReason);
+        Assert.Equal("Declined: The request was declined.", (await ConnectAsync(f, SessionMode.Attended)).Error);
+        Assert.Equal("Declined: The request was not answered in time.", (await ConnectAsync(f, SessionMode.Attended)).Error);
+        var history = (await f.App.Api.ListSessionsAsync()).Items;
+        Assert.Equal(["Denied", "Denied", "Ended"], history.Select(s => s.Status));
+        Assert.Equal("Ended by host user", history[2].EndReason);
     }
+
+    private static Task<ViewerAppService.ConnectOutcome> ConnectAsync(SessionFixture f, SessionMode mode) =>
+        f.App.ConnectAsync(f.DeviceNumber, mode, () => Task.FromResult<string?>(null), (_, _) => Task.FromResult(false));
 
     [Fact]
     public async Task UnattendedRequestsNeedAPasswordThatMeetsThePolicy()
     {
-        await using var server = await ServerFixture.StartAsync();
-        var (api, technician) = await TechnicianAsync(server);
-        await using var _ = technician;
-        await using var agent = await OnlineAgentAsync(server, NewStateDirectory());
-        var accepted = Next<SessionAcceptedDto>(h => technician.SessionAccepted += h);
-        var denied = Next<SessionDeniedDto>(h => technician.SessionDenied += h);
-        var request = new SessionRequest(agent.DeviceNumber!.Value, SessionMode.Unattended, SessionPermissions.All);
-        await technician.RequestSessionAsync(request);
-        Assert.Equal("Unattended access is not enabled on this computer.", (await denied.Task.WaitAsync(Timeout)).Reason);
+        await using var f = await SessionFixture.StartAsync();
+        Assert.Equal("Declined: Unattended access is not enabled on this computer.",
+            (await ConnectAsync(f, SessionMode.Unattended)).Error);
 
-        var weak = await Assert.ThrowsAsync<ArgumentException>(() => agent.SetUnattendedPasswordAsync("short-one"));
+        var weak = await Assert.ThrowsAsync<ArgumentException>(() => f.Agent.SetUnattendedPasswordAsync("short-one"));
         PasswordPolicy.IsAcceptable("short-one", out var reason);
         Assert.Equal(reason, weak.Message);
-        Assert.False(agent.UnattendedPasswordSet);
+        Assert.False(f.Agent.UnattendedPasswordSet);
 
-        await agent.SetUnattendedPasswordAsync("Unattended-Pass-1");
-        Assert.True(Assert.Single((await api.ListDevicesAsync()).Items).UnattendedEnabled);
-        await technician.RequestSessionAsync(request);
-        Assert.Equal(agent.DeviceNumber, (await accepted.Task.WaitAsync(Timeout)).DeviceNumber);
+        await f.Agent.SetUnattendedPasswordAsync(SessionFixture.Password);
+        Assert.True(Assert.Single((await f.App.Api.ListDevicesAsync()).Items).UnattendedEnabled);
+        Assert.Equal(f.DeviceNumber, (await ConnectAsync(f, SessionMode.Unattended)).Accepted!.DeviceNumber);
     }
 }

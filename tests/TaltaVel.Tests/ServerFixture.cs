@@ -51,6 +51,13 @@ public sealed class ServerFixture : IAsyncDisposable
     public AuthService NewAuth() => new(Options.Create(new ViewerOptions { ServerUrl = BaseUri.ToString() }),
         new HttpFactory(), NullLogger<AuthService>.Instance);
 
+    /// <summary>A viewer's ViewerAppService as the windows make it, pointed at this server or at <paramref name="via"/>.</summary>
+    public ViewerAppService NewApp(AuthService auth, string? files = null, Uri? via = null) => new(Options.Create(new ViewerOptions
+    {
+        ServerUrl = (via ?? BaseUri).ToString(),
+        FileTransferRoot = files,
+    }), auth, NullLoggerFactory.Instance, new HttpFactory());
+
     /// <summary>Signs the seeded admin in, through its first-sign-in password change.</summary>
     public async Task<AuthService> SignInAdminAsync(bool remember = false)
     {

@@ -46,19 +46,15 @@ public sealed class SessionFixture : IAsyncDisposable
         await agent.InitializeAsync(automatic: true);
         await Until(() => agent.Status == AgentStatus.Online);
         var auth = await server.SignInAdminAsync();
-        var app = new ViewerAppService(Options.Create(new ViewerOptions
-        {
-            ServerUrl = server.BaseUri.ToString(),
-            FileTransferRoot = Path.Combine(root, "viewer"),
-        }), auth, NullLoggerFactory.Instance, new ServerFixture.HttpFactory());
+        var app = server.NewApp(auth, Path.Combine(root, "viewer"));
         return new SessionFixture(server, agent, desktop, auth, app, root);
     }
 
     /// <summary>Connects as the viewer's window does and runs the engine up to Authenticated.</summary>
     public async Task<ViewerSessionEngine> ConnectAsync(SessionMode mode = SessionMode.Attended,
-        string? password = null, Func<string, string, Task<bool>>? pinMismatch = null)
+        string? password = null, Func<string, string, Task<bool>>? pinMismatch = null, ViewerAppService? app = null)
     {
-        var outcome = await App.ConnectAsync(DeviceNumber, mode, () => Task.FromResult(password),
+        var outcome = await (app ?? App).ConnectAsync(DeviceNumber, mode, () => Task.FromResult(password),
             pinMismatch ?? ((_, _) => Task.FromResult(false)));
         var engine = outcome.Engine ?? throw new InvalidOperationException(outcome.Error);
         await engine.StartAsync().WaitAsync(Patience);

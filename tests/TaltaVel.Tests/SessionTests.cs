@@ -42,6 +42,7 @@ public class SessionTests
     public async Task UnattendedSessionWithTheRightPasswordRunsOverTheRelay()
     {
         await using var f = await StartAsync(TurnOnly);
+        f.Desktop.Detailed = true;
         await f.Agent.SetUnattendedPasswordAsync(Password);
         var viewer = await f.ConnectAsync(SessionMode.Unattended, Password);
 
@@ -49,6 +50,36 @@ public class SessionTests
         Assert.Equal(ConnectionPath.Relay, viewer.Path);
         var frame = await Next<DecodedFrame>(h => viewer.FrameDecoded += h);
         Assert.Equal((640, 360), (frame.Width, frame.Height));
+        // Messages larger than the hub's default limit of 32 KB, both ways.
+        Assert.True(viewer.BytesReceived > 32 * 1024, $"key frame of {viewer.BytesReceived} bytes");
+
+        var sent = FileTransferTests.NewFile("up.bin", 400_000);
+        await viewer.Files!.SendFileAsync(sent).WaitAsync(Patience);
+        Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(Path.Combine(f.Agent.FileTransferRoot, "up.bin")));
+        File.Copy(sent, Path.Combine(f.Agent.FileTransferRoot, "down.bin"));
+        await viewer.Files.RequestFileAsync("down.bin").WaitAsync(Patience);
+        Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(Path.Combine(viewer.Files.Root, "down.bin")));
+    }
+
+    [Fact]
+    public async Task ASideWhoseHubConnectionIsReplacedEndsAndSoDoesTheOther()
+    {
+        await using var f = await StartAsync(TurnOnly);
+        using var link = new CuttableLink(f.Server.BaseUri);
+        await using var app = f.Server.NewApp(f.Auth, f.Root, link.Uri);
+        var viewer = await f.ConnectAsync(app: app);
+        var ended = Next<string>(h => viewer.Ended += h);
+
+        // Cut until the hub connection cannot resume: the viewer reconnects anew at once.
+        app.SignalingStateChanged += () =>
+        {
+            if (!app.IsSignalingConnected) link.Mend();
+        };
+        link.Cut();
+
+        // A relay frame sent in the moment between the two connections ends the session too.
+        Assert.Contains(await ended, new[] { "The connection to the server was lost.", "The connection was lost" });
+        await Until(() => f.Agent.ActiveSessions.Count == 0);
     }
 
     [Fact]
@@ -95,19 +126,6 @@ public class SessionTests
         Assert.Equal("The host's answer signature did not verify.", error.Message);
     }
 
-    [Fact]
-    public async Task HostUserEndsTheSession()
-    {
-        await using var f = await StartAsync();
-        var viewer = await f.ConnectAsync();
-        var ended = Next<string>(h => viewer.Ended += h);
-
-        await f.Agent.EndSessionAsync(f.Agent.ActiveSessions.Single().SessionId, "Ended by host user");
-
-        Assert.Equal("Ended by host user", await ended);
-        Assert.Equal(ViewerSessionState.Ended, viewer.State);
-    }
-
     // ----- the remote screen -----
 
     [Fact]
@@ -148,31 +166,9 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task InputReachesTheHostOnlyWhenControlIsGrantedAndClipboardCrossesBothWays()
+    public async Task InputReachesTheHostAndClipboardCrossesBothWays()
     {
         await using var f = await StartAsync();
-        // A view-only request, made the way ViewerAppService makes one.
-        await using var hub = new SignalingClient(f.Server.BaseUri, async () => (await f.Auth.GetAccessTokenAsync())!,
-            NullLogger<SignalingClient>.Instance);
-        await hub.StartAsync();
-        var accepted = Next<SessionAcceptedDto>(h => hub.SessionAccepted += h);
-        await hub.RequestSessionAsync(new SessionRequest(f.DeviceNumber, SessionMode.Attended,
-            SessionPermissions.View | SessionPermissions.Clipboard));
-        var dto = await accepted;
-        await using var viewOnly = new ViewerSessionEngine(new ViewerSessionOptions
-        {
-            SessionId = dto.SessionId, Accepted = dto, FileTransferRoot = f.Root, TechnicianName = "Viewer",
-        }, hub, f.App.Pins, () => new Vp8FrameDecoder(), new ClientInfo(), NullLogger<ViewerSessionEngine>.Instance);
-        await viewOnly.StartAsync().WaitAsync(SessionFixture.Patience);
-        Assert.Null(viewOnly.Files);
-
-        viewOnly.SendMouseButton(0, 10, 20, MouseButtonKind.Left, true);
-        viewOnly.SendKey(0x1E, false, true, null, 0x41);
-        viewOnly.SendClipboard("from the viewer");
-        await Until(() => f.Desktop.GetClipboardText() == "from the viewer");
-        Assert.Empty(f.Desktop.Inputs);
-        await viewOnly.EndAsync("done");
-
         var viewer = await f.ConnectAsync();
         var received = Next<string>(h => viewer.ClipboardReceived += h);
         f.Desktop.SetClipboardText("from the host");

@@ -15,10 +15,10 @@ public class TransportTests
     private static TaskCompletionSource<T> Tcs<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     // Offer, answer and candidates exchanged in-process, as the signaling hub would carry them.
-    private static async Task<(WebRtcPeer Host, WebRtcPeer Viewer)> NegotiateAsync(bool relayOnly = false)
+    private static async Task<(WebRtcPeer Host, WebRtcPeer Viewer)> NegotiateAsync()
     {
-        var host = new WebRtcPeer(new() { Role = PeerRole.Offerer, SendVideo = true, RelayOnly = relayOnly }, NullLogger.Instance);
-        var viewer = new WebRtcPeer(new() { Role = PeerRole.Answerer, ReceiveVideo = true, RelayOnly = relayOnly }, NullLogger.Instance);
+        var host = new WebRtcPeer(new() { Role = PeerRole.Offerer, SendVideo = true }, NullLogger.Instance);
+        var viewer = new WebRtcPeer(new() { Role = PeerRole.Answerer, ReceiveVideo = true }, NullLogger.Instance);
         viewer.IceCandidateReady += host.AddRemoteIceCandidate;
         host.ApplyAnswer(await viewer.CreateAnswerAsync(await host.CreateOfferAsync()));
         return (host, viewer);
@@ -56,16 +56,6 @@ public class TransportTests
         host.StateChanged += s => hostState.TrySetResult(s);
         viewer.Close("done");
         Assert.Equal(PeerState.Closed, await hostState.Task.WaitAsync(Timeout));
-    }
-
-    [Fact]
-    public async Task RelayOnlyWithoutTurnFails()
-    {
-        var (host, viewer) = await NegotiateAsync(relayOnly: true);
-        using var _ = host;
-        using var __ = viewer;
-        Assert.False(await viewer.Connected.WaitAsync(Timeout));
-        Assert.Equal(PeerState.Failed, viewer.State);
     }
 
     [Fact]

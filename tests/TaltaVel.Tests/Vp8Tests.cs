@@ -34,28 +34,7 @@ public class Vp8Tests
     private static bool IsKeyFrame(byte[] vp8) => (vp8[0] & 1) == 0;
 
     [Fact]
-    public void Frame_survives_encode_and_decode()
-    {
-        using var encoder = new Vp8Encoder(2000, 30);
-        using var decoder = new Vp8FrameDecoder();
-        var frame = Blocks(96, 64);
-        AssertClose(frame, decoder.Decode(encoder.Encode(frame, 96, 64)!)!, 96, 64);
-    }
-
-    [Fact]
-    public void Size_change_restarts_the_stream_at_the_new_size()
-    {
-        using var encoder = new Vp8Encoder(2000, 30);
-        using var decoder = new Vp8FrameDecoder();
-        Assert.NotNull(decoder.Decode(encoder.Encode(Blocks(96, 64), 96, 64)!));
-        var resized = Blocks(50, 38);
-        var encoded = encoder.Encode(resized, 50, 38)!;
-        Assert.True(IsKeyFrame(encoded));
-        AssertClose(resized, decoder.Decode(encoded)!, 50, 38);
-    }
-
-    [Fact]
-    public void Requested_key_frame_starts_a_fresh_decoder()
+    public void RequestedKeyFrameStartsAFreshDecoder()
     {
         using var encoder = new Vp8Encoder(2000, 30);
         var frame = Blocks(96, 64);

@@ -84,7 +84,11 @@ public sealed class ViewerAppService : IAsyncDisposable
                 tcs.TrySetResult(dto);
             }
         };
-        _signaling.DeviceStatusChanged += dto => DeviceStatusChanged?.Invoke(dto);
+        // A connection opened while signed in keeps watching after sign-out: a signed-out viewer shows no status.
+        _signaling.DeviceStatusChanged += dto =>
+        {
+            if (_auth.IsSignedIn) DeviceStatusChanged?.Invoke(dto);
+        };
         _signaling.Closed += _ => SignalingStateChanged?.Invoke();
         _signaling.Reconnected += () => SignalingStateChanged?.Invoke();
         _signaling.Reconnecting += () => SignalingStateChanged?.Invoke();

@@ -286,9 +286,9 @@ public sealed class HostAgentService : IAsyncDisposable
             var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var signaling = new SignalingClient(new Uri(ServerUrl), DeviceTokenAsync, new SignalingLog(_logger));
             signaling.Reconnecting += () => SetStatus(AgentStatus.Connecting, "Reconnecting…");
-            signaling.Reconnected += () => Fire(AnnounceAsync(), "Announcing after reconnect");
+            signaling.Reconnected += () => _logger.Fire(AnnounceAsync(), "Announcing after reconnect");
             signaling.Closed += _ => closed.TrySetResult();
-            signaling.IncomingSessionRequest += dto => Fire(AnswerAsync(signaling, dto), "Answering a session request");
+            signaling.IncomingSessionRequest += dto => _logger.Fire(AnswerAsync(signaling, dto), "Answering a session request");
             signaling.SessionReady += dto => StartSession(signaling, dto);
             _signaling = signaling;
             try
@@ -388,7 +388,6 @@ public sealed class HostAgentService : IAsyncDisposable
         var engine = new HostSessionEngine(new HostSessionOptions
         {
             Ready = ready,
-            DeviceNumber = DeviceNumber!.Value,
             MachineName = Environment.MachineName,
             FileTransferRoot = FileTransferRoot,
             InitialKbps = _options.InitialKbps,
@@ -402,14 +401,14 @@ public sealed class HostAgentService : IAsyncDisposable
                 _sessions.Remove(info);
             }
             Changed?.Invoke();
-            Fire(engine.DisposeAsync().AsTask(), "Disposing a session");
+            _logger.Fire(engine.DisposeAsync().AsTask(), "Disposing a session");
         };
         lock (_sessions)
         {
             _sessions.Add(info);
         }
         Changed?.Invoke();
-        Fire(engine.StartAsync(), "Starting a session");
+        _logger.Fire(engine.StartAsync(), "Starting a session");
     }
 
     private void SetStatus(AgentStatus status, string? detail)
@@ -418,8 +417,6 @@ public sealed class HostAgentService : IAsyncDisposable
         Changed?.Invoke();
     }
 
-    private void Fire(Task task, string what) => task.ContinueWith(
-        t => _logger.LogWarning(t.Exception, "{What} failed", what), TaskContinuationOptions.OnlyOnFaulted);
 
     /// <summary>The agent's log under the type SignalingClient asks for.</summary>
     private sealed class SignalingLog(ILogger inner) : ILogger<SignalingClient>

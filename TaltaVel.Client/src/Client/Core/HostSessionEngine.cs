@@ -10,7 +10,6 @@ namespace TaltaVel.Client.Core;
 public sealed class HostSessionOptions
 {
     public required SessionReadyDto Ready { get; init; }
-    public required long DeviceNumber { get; init; }
     public required string MachineName { get; init; }
     public required string FileTransferRoot { get; init; }
     public int InitialKbps { get; init; } = 4000;

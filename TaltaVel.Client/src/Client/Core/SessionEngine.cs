@@ -39,6 +39,7 @@ public abstract class SessionEngine : IAsyncDisposable
         Signaling.SignalReceived += OnSignalEnvelope;
         Signaling.RelayReceived += OnRelayFrame;
         Signaling.SessionEnded += OnHubSessionEnded;
+        Signaling.Reconnected += OnHubReplaced;
     }
 
     /// <summary>The session's peer once a transport is up.</summary>
@@ -186,6 +187,9 @@ public abstract class SessionEngine : IAsyncDisposable
         if (dto.SessionId == SessionId) Fire(FinishAsync(dto.Reason, notifyHub: false));
     }
 
+    /// <summary>A new hub connection: the hub has ended the sessions of the one it replaced.</summary>
+    private void OnHubReplaced() => Fire(FinishAsync("The connection to the server was lost.", notifyHub: false));
+
     // ----- messages -----
 
     protected abstract void OnControl(IProtocolMessage message);
@@ -229,9 +233,7 @@ public abstract class SessionEngine : IAsyncDisposable
         throw new TimeoutException("The other side did not answer in time.");
     }
 
-    protected void Fire(Task task) => task.ContinueWith(
-        t => Logger.LogDebug(t.Exception, "Background step of session {SessionId} failed", SessionId),
-        TaskContinuationOptions.OnlyOnFaulted);
+    protected void Fire(Task task) => Logger.Fire(task, $"A background step of session {SessionId}");
 
     // ----- end -----
 
@@ -262,6 +264,7 @@ public abstract class SessionEngine : IAsyncDisposable
         Signaling.SignalReceived -= OnSignalEnvelope;
         Signaling.RelayReceived -= OnRelayFrame;
         Signaling.SessionEnded -= OnHubSessionEnded;
+        Signaling.Reconnected -= OnHubReplaced;
         _ended.TrySetResult("Disposed");
         Stopping.Cancel();
         Peer?.Dispose();
