@@ -1,9 +1,6 @@
 using System.Text;
 using OtpNet;
 using TaltaVel.Client.Core;
-using TaltaVel.Core.Protocol;
-using TaltaVel.Core.Signaling;
-using TaltaVel.Server;
 using TaltaVel.Viewer.Services;
 
 namespace TaltaVel.Tests;

@@ -1,10 +1,8 @@
-using Microsoft.Extensions.Logging.Abstractions;
 using TaltaVel.Client.Core;
 using TaltaVel.Core.Protocol;
 using TaltaVel.Core.Security;
 using TaltaVel.Core.Signaling;
 using TaltaVel.Host.Capture;
-using TaltaVel.Transport;
 using static TaltaVel.Tests.SessionFixture;
 
 namespace TaltaVel.Tests;
