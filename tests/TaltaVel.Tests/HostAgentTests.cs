@@ -7,7 +7,6 @@ using TaltaVel.Core.Security;
 using TaltaVel.Core.Signaling;
 using TaltaVel.Host.Agent.Services;
 using TaltaVel.Host.Capture;
-using TaltaVel.Viewer.Services;
 using static TaltaVel.Tests.SessionFixture;
 
 namespace TaltaVel.Tests;
@@ -105,22 +104,20 @@ public class HostAgentTests
         Assert.Equal("Ended by host user", await ended);
         Assert.Empty(f.Agent.ActiveSessions);
 
-        Assert.Equal("Declined: The request was declined.", (await ConnectAsync(f, SessionMode.Attended)).Error);
-        Assert.Equal("Declined: The request was not answered in time.", (await ConnectAsync(f, SessionMode.Attended)).Error);
+        Assert.Equal("Declined: The request was declined.", (await Assert.ThrowsAsync<InvalidOperationException>(() => f.ConnectAsync())).Message);
+        Assert.Equal("Declined: The request was not answered in time.",
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => f.ConnectAsync())).Message);
         var history = (await f.App.Api.ListSessionsAsync()).Items;
         Assert.Equal(["Denied", "Denied", "Ended"], history.Select(s => s.Status));
         Assert.Equal("Ended by host user", history[2].EndReason);
     }
-
-    private static Task<ViewerAppService.ConnectOutcome> ConnectAsync(SessionFixture f, SessionMode mode) =>
-        f.App.ConnectAsync(f.DeviceNumber, mode, () => Task.FromResult<string?>(null), (_, _) => Task.FromResult(false));
 
     [Fact]
     public async Task UnattendedRequestsNeedAPasswordThatMeetsThePolicy()
     {
         await using var f = await SessionFixture.StartAsync();
         Assert.Equal("Declined: Unattended access is not enabled on this computer.",
-            (await ConnectAsync(f, SessionMode.Unattended)).Error);
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => f.ConnectAsync(SessionMode.Unattended))).Message);
 
         var weak = await Assert.ThrowsAsync<ArgumentException>(() => f.Agent.SetUnattendedPasswordAsync("short-one"));
         PasswordPolicy.IsAcceptable("short-one", out var reason);
@@ -129,6 +126,8 @@ public class HostAgentTests
 
         await f.Agent.SetUnattendedPasswordAsync(SessionFixture.Password);
         Assert.True(Assert.Single((await f.App.Api.ListDevicesAsync()).Items).UnattendedEnabled);
-        Assert.Equal(f.DeviceNumber, (await ConnectAsync(f, SessionMode.Unattended)).Accepted!.DeviceNumber);
+        var accepted = await f.App.ConnectAsync(f.DeviceNumber, SessionMode.Unattended, () => Task.FromResult<string?>(null),
+            (_, _) => Task.FromResult(false));
+        Assert.Equal(f.DeviceNumber, accepted.Accepted!.DeviceNumber);
     }
 }

@@ -417,7 +417,6 @@ public sealed class HostAgentService : IAsyncDisposable
         Changed?.Invoke();
     }
 
-
     /// <summary>The agent's log under the type SignalingClient asks for.</summary>
     private sealed class SignalingLog(ILogger inner) : ILogger<SignalingClient>
     {
