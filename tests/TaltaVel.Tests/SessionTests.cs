@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using TaltaVel.Client.Core;
 using TaltaVel.Core.Protocol;
 using TaltaVel.Core.Security;
@@ -78,6 +79,14 @@ public class SessionTests
         // A relay frame sent in the moment between the two connections ends the session too.
         Assert.Contains(await ended, new[] { "The connection to the server was lost.", "The connection was lost" });
         await Until(() => f.Agent.ActiveSessions.Count == 0);
+
+        // On its new connection the viewer hears of the host going offline and online again.
+        await Until(() => app.IsSignalingConnected);
+        var statuses = new ConcurrentQueue<bool>();
+        app.DeviceStatusChanged += s => statuses.Enqueue(s.IsOnline);
+        await f.Agent.DisposeAsync();
+        await f.Agent.InitializeAsync(automatic: true);
+        await Until(() => statuses.SequenceEqual([false, true]));
     }
 
     [Fact]

@@ -90,7 +90,13 @@ public sealed class ViewerAppService : IAsyncDisposable
             if (_auth.IsSignedIn) DeviceStatusChanged?.Invoke(dto);
         };
         _signaling.Closed += _ => SignalingStateChanged?.Invoke();
-        _signaling.Reconnected += () => SignalingStateChanged?.Invoke();
+        var signaling = _signaling;
+        _signaling.Reconnected += () =>
+        {
+            // The hub keeps its watchers by connection: a new connection watches again.
+            if (_auth.IsSignedIn) _logger.Fire(signaling.WatchDevicesAsync(), "Watching devices after reconnect");
+            SignalingStateChanged?.Invoke();
+        };
         _signaling.Reconnecting += () => SignalingStateChanged?.Invoke();
         await _signaling.StartAsync(ct);
         if (_auth.IsSignedIn)
