@@ -127,12 +127,18 @@ public partial class App : Application
         return Core.Identity.DeviceNumber.TryParse(uri.AbsolutePath.Trim('/'), out var number) ? number : null;
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
-            await _host.Services.GetRequiredService<ViewerAppService>().DisposeAsync();
-            await _host.StopAsync(TimeSpan.FromSeconds(3));
+            // Waited for here, off the UI thread that this call holds: the process ends when OnExit
+            // returns, so the services stop and the log is flushed before then.
+            var host = _host;
+            Task.Run(async () =>
+            {
+                await host.Services.GetRequiredService<ViewerAppService>().DisposeAsync();
+                await host.StopAsync(TimeSpan.FromSeconds(3));
+            }).GetAwaiter().GetResult();
             _host.Dispose();
         }
 

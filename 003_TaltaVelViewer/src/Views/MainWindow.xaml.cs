@@ -517,8 +517,9 @@ public partial class MainWindow : Window
             {
                 var device = string.IsNullOrWhiteSpace(s.DeviceAlias)
                     ? s.MachineName : $"{s.DeviceAlias} ({s.MachineName})";
-                var duration = s.ConnectedAt is { } connected
-                    ? ((s.EndedAt ?? DateTime.UtcNow) - connected).ToString(@"hh\:mm\:ss") : "";
+                // Whole hours, so a session of a day or more keeps its days.
+                var duration = s.ConnectedAt is { } connected && (s.EndedAt ?? DateTime.UtcNow) - connected is var span
+                    ? $@"{(int)span.TotalHours:00}:{span:mm\:ss}" : "";
                 return new SessionRow(
                     Started: s.RequestedAt.ToLocalTime().ToString("g"),
                     Device: device + " · " + DeviceNumber.Format(s.DeviceNumber),
@@ -752,8 +753,16 @@ public partial class MainWindow : Window
 
     private async void Connect_Click(object sender, RoutedEventArgs e) => await ConnectAsync();
 
+    // True while a connection attempt runs: Enter and a device double-click reach ConnectAsync
+    // without the disabled Connect button.
+    private bool _connecting;
+
     private async Task ConnectAsync()
     {
+        if (_connecting)
+        {
+            return;
+        }
         if (!DeviceNumber.TryParse(DeviceNumberBox.Text, out var number))
         {
             ConnectMessage.Text = "Enter a valid 9-digit Device ID.";
@@ -769,6 +778,7 @@ public partial class MainWindow : Window
 
         var mode = ModeBox.SelectedIndex == 1 ? SessionMode.Unattended : SessionMode.Attended;
         ConnectButton.IsEnabled = false;
+        _connecting = true;
         ConnectMessage.Text = mode == SessionMode.Attended
             ? "Waiting for the user on the remote computer to accept…"
             : "Connecting…";
@@ -806,6 +816,7 @@ public partial class MainWindow : Window
         finally
         {
             ConnectButton.IsEnabled = true;
+            _connecting = false;
         }
     }
 

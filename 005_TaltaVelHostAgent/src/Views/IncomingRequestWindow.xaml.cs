@@ -34,6 +34,9 @@ public partial class IncomingRequestWindow : Window
     public static Task<bool> AskAsync(IncomingSessionRequestDto dto, CancellationToken ct)
     {
         var window = new IncomingRequestWindow(dto);
+        // A request that expired before it arrived is declined by the constructor's first Tick,
+        // which has closed the window: a closed window cannot be shown.
+        if (window._decision.Task.IsCompleted) return window._decision.Task;
         ct.Register(() => window.Dispatcher.BeginInvoke(() => window.Finish(false)));
         window.Show();
         window.Activate();

@@ -789,10 +789,9 @@ public partial class MainWindow : Window
             {
                 var device = string.IsNullOrWhiteSpace(s.DeviceAlias) ? s.MachineName : $"{s.DeviceAlias} ({s.MachineName})";
                 // Open sessions count up to now, and sessions that never connected get no
-                // duration. hh is the hours component, so days are not shown: 26 hours reads
-                // 02:00:00.
-                var duration = s.ConnectedAt is { } connected
-                    ? ((s.EndedAt ?? DateTime.UtcNow) - connected).ToString(@"hh\:mm\:ss")
+                // duration. The hours are whole hours, so 26 hours reads 26:00:00.
+                var duration = s.ConnectedAt is { } connected && (s.EndedAt ?? DateTime.UtcNow) - connected is var span
+                    ? $@"{(int)span.TotalHours:00}:{span:mm\:ss}"
                     : "";
                 return new SessionRow(
                     Started: s.RequestedAt.ToLocalTime().ToString("g"),
@@ -1046,8 +1045,18 @@ public partial class MainWindow : Window
         await ConnectAsync();
     }
 
+    /// <summary>
+    /// True while a connection attempt runs. The Enter key, a device double-click and a link all
+    /// reach ConnectAsync without the disabled Connect button, so they are turned away here.
+    /// </summary>
+    private bool _connecting;
+
     private async Task ConnectAsync()
     {
+        if (_connecting)
+        {
+            return;
+        }
         if (!DeviceNumber.TryParse(DeviceNumberBox.Text, out var number))
         {
             ConnectMessage.Text = "Enter a valid 9-digit Device ID.";
@@ -1073,6 +1082,7 @@ public partial class MainWindow : Window
         var mode = ModeBox.SelectedIndex == 1 ? SessionMode.Unattended : SessionMode.Attended;
 
         ConnectButton.IsEnabled = false;
+        _connecting = true;
         // A remote-control session waits for the person at the other computer
         // to accept.
         ConnectMessage.Text = mode == SessionMode.Attended
@@ -1119,6 +1129,7 @@ public partial class MainWindow : Window
         finally
         {
             ConnectButton.IsEnabled = true;
+            _connecting = false;
         }
     }
 
