@@ -6,7 +6,7 @@ namespace TaltaVel.Core.Protocol;
 public sealed class AccessProof : IProtocolMessage
 {
     // MessagePack: instance properties on [MessagePackObject] types must be explicitly [Key]-ed
-    // (MsgPack001: "Key attribute is not found").
+    // (MsgPack004: "Properties and fields of MessagePackObject-attributed types require either KeyAttribute or IgnoreMemberAttribute").
     [IgnoreMember] public MessageType Type => MessageType.AccessProof;
     /// <summary>
     /// The empty default has a different length from any real proof, so
@@ -19,7 +19,7 @@ public sealed class AccessProof : IProtocolMessage
 public sealed class AccessResult : IProtocolMessage
 {
     // MessagePack: instance properties on [MessagePackObject] types must be explicitly [Key]-ed
-    // (MsgPack001: "Key attribute is not found").
+    // (MsgPack004: "Properties and fields of MessagePackObject-attributed types require either KeyAttribute or IgnoreMemberAttribute").
     [IgnoreMember] public MessageType Type => MessageType.AccessResult;
     [Key(0)] public bool Granted { get; set; }
     /// <summary>

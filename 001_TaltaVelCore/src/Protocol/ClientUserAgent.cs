@@ -18,8 +18,8 @@ public static class ClientUserAgent
         // assembly falls back to the default name.
         var name = (Assembly.GetEntryAssembly()?.GetName().Name ?? "TaltaVel").Replace('.', '-');
         // "major.minor.patch" without the fourth part; falls back to 0.0.0 when there is no version.
-        string build = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
+        string version = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
         // "Microsoft Windows NT 10.0…" becomes "Windows NT 10.0…".
-        return $"{name}/{build} ({Environment.OSVersion.VersionString.Replace("Microsoft ", "", StringComparison.Ordinal)})";
+        return $"{name}/{version} ({Environment.OSVersion.VersionString.Replace("Microsoft ", "", StringComparison.Ordinal)})";
     }
 }

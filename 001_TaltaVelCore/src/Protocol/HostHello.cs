@@ -21,13 +21,13 @@ public sealed class MonitorInfo
 public sealed class HostHello : IProtocolMessage
 {
     // MessagePack: instance properties on [MessagePackObject] types must be explicitly [Key]-ed
-    // (MsgPack001: "Key attribute is not found").
+    // (MsgPack004: "Properties and fields of MessagePackObject-attributed types require either KeyAttribute or IgnoreMemberAttribute").
     [IgnoreMember] public MessageType Type => MessageType.HostHello;
     /// <summary>
     /// Keys 0 and 1 line up with ViewerHello's, so both hellos carry the version and nonce in the
     /// same positions.
     /// </summary>
-    [Key(0)] public int ProtocolVersion { get; set; } = 1;
+    [Key(0)] public int ProtocolVersion { get; set; } = ProtocolConstants.Version;
     [Key(1)] public byte[] Nonce { get; set; } = Array.Empty<byte>();
     /// <summary>
     /// If never set, this is the enum's zero value.

@@ -18,7 +18,7 @@ public sealed class FileOffer : IProtocolMessage
     [Key(2)] public string FileName { get; set; } = "";
     [Key(3)] public long Size { get; set; }
     [Key(4)] public byte[] Sha256 { get; set; } = [];
-    [Key(5)] public int ChunkSize { get; set; } = 64 * 1024;
+    [Key(5)] public int ChunkSize { get; set; } = ProtocolConstants.DefaultFileChunkSize;
     /// <summary>Original relative path under the selected folder. Absent for whole-file transfers.</summary>
     [Key(6)] public string? SourceRelativePath { get; set; }
 }
