@@ -243,7 +243,7 @@ public sealed class RelayPeer : ISessionPeer
         if (_receivedSinceAck >= AckEvery || (kind == KindVideo && flag != FragmentMore))
         {
             _receivedSinceAck = 0;
-            var ack = new byte[8];
+            var ack = new byte[CounterSize];
             BinaryPrimitives.WriteUInt64BigEndian(ack, counter);
             Enqueue(KindAck, ack);
         }
@@ -283,7 +283,7 @@ public sealed class RelayPeer : ISessionPeer
 
     private void OnAck(ReadOnlySpan<byte> body)
     {
-        if (body.Length < 8) return;
+        if (body.Length < CounterSize) return;
         var upTo = BinaryPrimitives.ReadUInt64BigEndian(body);
         lock (_ackLock)
         {

@@ -30,7 +30,7 @@ public sealed class SignalingClient : IAsyncDisposable
         // The handler factory is for tests: a TestServer exposes its SignalR transport as an
         // HttpMessageHandler, which is the only way to drive the real hub without a TCP listener.
         // Production passes none and gets the platform handler.
-        var hubUrl = new Uri(serverBaseUri, "/hubs/signaling".TrimStart('/'));
+        var hubUrl = new Uri(serverBaseUri, SignalingHubContract.Route.TrimStart('/'));
         var builder = new HubConnectionBuilder()
             .WithUrl(hubUrl, options =>
             {
