@@ -709,8 +709,8 @@ public partial class MainWindow : Window
         try
         {
             // Only the first page is fetched, so at most 500 devices are listed and searchable.
-            var devices = await _app.Api.ListDevicesAsync(pageSize: 500);
-            _devices = devices.Items;
+            var page = await _app.Api.ListDevicesAsync(pageSize: 500);
+            _devices = page.Items;
             ApplyDeviceFilter();
         }
         catch (Exception ex)

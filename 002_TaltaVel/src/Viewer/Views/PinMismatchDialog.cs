@@ -36,11 +36,11 @@ public static class PinMismatchDialog
             $"The identity key of device {deviceNumber} is different from the one seen before.", body, "Trust new key");
         // dont-connect is the default ("not connecting" is the safe outcome); trust is only
         // enabled once the verification checkbox is ticked.
-        var buttons = ((StackPanel)((Border)dialog.Content!).Child).Children;
-        var buttonRow = (StackPanel)buttons[^1];
+        var parts = ((StackPanel)((Border)dialog.Content!).Child).Children;
+        var buttonRow = (StackPanel)parts[^1];
         var dontConnect = (Button)buttonRow.Children[0];
         var trust = (Button)buttonRow.Children[1];
-        ((System.Windows.Controls.ContentControl)dontConnect).Content = "Don't connect";
+        dontConnect.Content = "Don't connect";
         dontConnect.IsDefault = true;
         dontConnect.Style = (Style)owner.FindResource("PrimaryButton");
         // Enter must never trust the key, so only Don't connect stays default.
