@@ -16,7 +16,7 @@ public static class TemporaryPasswordDialog
     {
         var body = new StackPanel();
 
-        var key = new TextBox
+        var passwordText = new TextBox
         {
             Text = temporaryPassword,
             IsReadOnly = true,
@@ -31,7 +31,7 @@ public static class TemporaryPasswordDialog
             catch (Exception) { }
         };
 
-        body.Children.Add(key);
+        body.Children.Add(passwordText);
         body.Children.Add(copy);
         body.Children.Add(new TextBlock
         {
