@@ -86,7 +86,7 @@ public partial class App : System.Windows.Application
         agent.ApprovalHandler = (dto, ct) =>
             Dispatcher.InvokeAsync(() => IncomingRequestWindow.AskAsync(dto, ct)).Task.Unwrap();
 
-        // `--enroll <tenant> <token>`: scripted enrollment. When present,
+        // `--enroll <server> <token>`: scripted enrollment. When present,
         // registration waits until the enrollment below has been attempted.
         var enrollAt = Array.FindIndex(e.Args,
             a => string.Equals(a, "--enroll", StringComparison.OrdinalIgnoreCase));
